@@ -190,6 +190,9 @@ namespace MiriTro
                 {
                     _hint.Text = "加载超时，请确认电脑端服务已启动（127.0.0.1:8000）后重新打开。";
                     _hint.Visible = true;
+                    // The browser was brought to the front on creation and already shown, so the
+                    // hint must come in front of it to be seen.
+                    _hint.BringToFront();
                 }
             };
         }
