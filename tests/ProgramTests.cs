@@ -73,17 +73,29 @@ namespace MiriTro.Tests
             return work;
         }
 
-        /// <summary>Runs MainForm in self-test, as Main does behind the install check, and returns the lines it logged.</summary>
-        private static string RunForm()
+        /// <summary>
+        /// Runs MainForm as Main does behind the install check and returns the lines it logged: in
+        /// self-test, or, given <paramref name="after35s"/>, outside it, where that looks at the
+        /// form after 35 s and the test then closes it.
+        /// </summary>
+        private static string RunForm(Action<MainForm> after35s = null)
         {
             long start = LogLength();
             var run = new TaskCompletionSource<bool>();
             UiThread.Add(() =>
             {
-                try { Application.Run(new MainForm(true)); run.SetResult(true); }
+                try
+                {
+                    var form = new MainForm(after35s == null);
+                    var look = new System.Windows.Forms.Timer { Interval = 35000 };
+                    look.Tick += delegate { look.Stop(); after35s(form); form.Close(); };
+                    if (after35s != null) look.Start();
+                    Application.Run(form);
+                    run.SetResult(true);
+                }
                 catch (Exception e) { run.SetException(e); }
             });
-            Assert.True(run.Task.Wait(TimeSpan.FromSeconds(60)), "the form did not close by itself");
+            Assert.True(run.Task.Wait(TimeSpan.FromSeconds(60)), "the form did not close");
             return LogSince(start);
         }
 
@@ -169,12 +181,21 @@ namespace MiriTro.Tests
         {
             var silent = new TcpListener(IPAddress.Loopback, 8000);
             silent.Start();
-            string log;
-            try { log = RunForm(); }
+            string log, shown;
+            Control front = null;
+            try
+            {
+                log = RunForm();
+                shown = RunForm(form => front = form.Controls[0]);
+            }
             finally { silent.Stop(); }
 
             Assert.Contains("TIMEOUT | ", log);
             Assert.DoesNotContain("NAV_OK", log);
+            // Outside self-test the timeout hint must stand in front of the browser to be seen.
+            Assert.Contains("TIMEOUT | ", shown);
+            Assert.IsType<Label>(front);
+            Assert.StartsWith("加载超时", front.Text);
         }
 
         [Fact]
