@@ -147,7 +147,7 @@ namespace MiriTro
         public MainForm(bool selftest)
         {
             _selftest = selftest;
-            Text = "ralrelor";
+            Text = Program.APP_TITLE;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(1240, 820);
             MinimumSize = new Size(900, 620);
