@@ -18,7 +18,7 @@ namespace MiriTro.Tests
     public class ProgramTests : IDisposable
     {
         private readonly string _savedRecord;
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "mirritro-" + Guid.NewGuid().ToString("N"));
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "miritro-" + Guid.NewGuid().ToString("N"));
 
         public ProgramTests()
         {
